@@ -139,7 +139,7 @@ namespace ModHub
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(GUID);
         }
 
         internal static bool CanOpen()
