@@ -22,7 +22,8 @@ namespace ModHub.Tests
         [Fact]
         public void FloatFieldTakesACommaAndKeepsItsValueForBadTextAndStepperStopsAtItsBound()
         {
-            var window = new GameObject("addon").AddComponent<FieldWindow>();
+            var addon = new GameObject("addon");
+            var window = addon.AddComponent<FieldWindow>();
             Engine.Frame();
             Click("2");
             Key(KeyCode.Backspace);
@@ -32,6 +33,7 @@ namespace ModHub.Tests
             Assert.Equal(1.5f, window.Value);
             for (int i = 0; i < 3; i++) Click("+");
             Assert.Equal(2f, window.Count);
+            UnityEngine.Object.Destroy(addon);
         }
 
         [Fact]

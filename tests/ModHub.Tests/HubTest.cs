@@ -23,7 +23,7 @@ namespace ModHub.Tests
         protected readonly string Root = Path.Combine(Path.GetTempPath(), "modhub-" + Guid.NewGuid().ToString("N"));
         protected readonly Player Player;
         private readonly GameObject _game;
-        private GameObject _loader;
+        protected GameObject Loader;
 
         protected HubTest()
         {
@@ -40,14 +40,14 @@ namespace ModHub.Tests
 
         protected void LoadPlugin()
         {
-            if (_loader != null) UnityEngine.Object.Destroy(_loader);
-            _loader = new GameObject("BepInEx_Manager");
-            _loader.AddComponent<ModHubPlugin>();
+            if (Loader != null) UnityEngine.Object.Destroy(Loader);
+            Loader = new GameObject("BepInEx_Manager");
+            Loader.AddComponent<ModHubPlugin>();
         }
 
         public void Dispose()
         {
-            UnityEngine.Object.Destroy(_loader);
+            UnityEngine.Object.Destroy(Loader);
             UnityEngine.Object.Destroy(_game);
             HubState.Clear();
             Directory.Delete(Root, true);

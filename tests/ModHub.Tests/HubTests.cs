@@ -19,6 +19,11 @@ namespace ModHub.Tests
             Assert.False(PlayerTakesInput());
             ModHubAPI.CloseHub();
             Assert.True(PlayerTakesInput());
+
+            // Unloading removes the patches, so even a held block no longer reaches the player.
+            UnityEngine.Object.Destroy(Loader);
+            ModHubAPI.SetInputBlock("addon", true);
+            Assert.True(PlayerTakesInput());
         }
 
         [Fact]
@@ -81,6 +86,13 @@ namespace ModHub.Tests
             Assert.True(PlayerTakesInput());
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
             Assert.False(Cursor.visible);
+
+            // The hub closing releases only its own block, not an add-on's.
+            ModHubAPI.SetInputBlock("addon", true);
+            Key(KeyCode.F7);
+            Key(KeyCode.F7);
+            Assert.True(ModHubAPI.IsInputBlocked);
+            Assert.False(PlayerTakesInput());
         }
 
         [Fact]
