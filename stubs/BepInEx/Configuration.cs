@@ -24,10 +24,11 @@ namespace BepInEx.Configuration
             foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
+                int eq = line.IndexOf('=');
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2);
-                else if (line.Contains('='))
-                    _saved[section + "." + line.Substring(0, line.IndexOf('=')).Trim()] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (eq >= 0)
+                    _saved[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
         }
 
@@ -36,14 +37,15 @@ namespace BepInEx.Configuration
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
-            _entries.Add(entry);
             // A saved value that no longer parses leaves the default in place.
+            T value = defaultValue;
             if (_saved.TryGetValue(section + "." + key, out string text))
             {
-                try { entry.Value = typeof(T) == typeof(KeyboardShortcut) ? (T)(object)KeyboardShortcut.Parse(text) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                try { value = typeof(T) == typeof(KeyboardShortcut) ? (T)(object)KeyboardShortcut.Parse(text) : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
                 catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException) { }
             }
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, value, configDescription);
+            _entries.Add(entry);
             Save();
             return entry;
         }
@@ -89,11 +91,11 @@ namespace BepInEx.Configuration
         private readonly ConfigFile _file;
         private T _value;
 
-        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, T value, ConfigDescription description)
             : base(section, key, defaultValue, description)
         {
             _file = file;
-            _value = defaultValue;
+            _value = Clamp(value);
         }
 
         public T Value
@@ -101,10 +103,12 @@ namespace BepInEx.Configuration
             get => _value;
             set
             {
-                _value = Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
+                _value = Clamp(value);
                 _file.Save();
             }
         }
+
+        private T Clamp(T value) => Description.AcceptableValues != null ? (T)Description.AcceptableValues.Clamp(value) : value;
 
         public override object BoxedValue
         {
@@ -156,6 +160,8 @@ namespace BepInEx.Configuration
 
         public KeyCode MainKey { get; }
 
+        private KeyCode[] Modifiers => _modifiers ?? new KeyCode[0];
+
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
@@ -164,10 +170,10 @@ namespace BepInEx.Configuration
 
         /// <summary>The main key went down this frame while every modifier is held.</summary>
         public bool IsDown()
-            => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && (_modifiers ?? new KeyCode[0]).All(Input.GetKey);
+            => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         /// <summary>Modifiers first, then the main key: "LeftControl + G".</summary>
-        public override string ToString() => string.Join(" + ", (_modifiers ?? new KeyCode[0]).Append(MainKey));
+        public override string ToString() => string.Join(" + ", Modifiers.Append(MainKey));
 
         internal static KeyboardShortcut Parse(string text)
         {

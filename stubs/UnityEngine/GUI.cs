@@ -126,9 +126,9 @@ namespace UnityEngine
         private static void Record(string kind, Rect r, string text)
         {
             if (Event.current.type != EventType.Repaint) return;
-            Rect s = ToScreen(r);
+            Rect s = ToScreen(r), shown = Intersect(s, Clip);
             // What a scroll view clips away is not drawn.
-            if (Intersect(s, Clip).width <= 0f || Intersect(s, Clip).height <= 0f) return;
+            if (shown.width <= 0f || shown.height <= 0f) return;
             Engine.Drawn.Add((kind, s, text));
         }
 
