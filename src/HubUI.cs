@@ -21,6 +21,10 @@ namespace ModHub
 
         private static Texture2D _trackTex, _trackFillTex, _checkOn, _checkOff;
         private static Texture2D _gear;
+        // The text last typed into a FloatField, where, and the value it reads as.
+        private static string _floatText;
+        private static Rect _floatRect;
+        private static float _floatValue;
 
         // ---- palette ----
         public static readonly Color Background = new Color32(18, 17, 16, 245);
@@ -196,11 +200,22 @@ namespace ModHub
         public static float FloatField(Rect r, float value, string format = "0.##")
         {
             // Invariant culture keeps '.' as the decimal separator for every locale.
-            string s = GUI.TextField(r, value.ToString(format, CultureInfo.InvariantCulture), TextFieldStyle);
+            string text = value.ToString(format, CultureInfo.InvariantCulture);
+            // Typed text that still reads as the value, such as "1." before "1.5", is shown as
+            // typed: formatting the value again would drop the point.
+            if (_floatText != null && r.Equals(_floatRect) && value == _floatValue) text = _floatText;
+            string s = GUI.TextField(r, text, TextFieldStyle);
             // A comma typed by the user is accepted as a decimal point. Unparsable text, such as
             // an empty field, returns the old value, so the field snaps back to it on the next
             // frame.
-            return float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : value;
+            if (!float.TryParse(s.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) return value;
+            if (s != text)
+            {
+                _floatText = s;
+                _floatRect = r;
+                _floatValue = v;
+            }
+            return v;
         }
 
         public static bool Toggle(Rect r, bool value, string text)

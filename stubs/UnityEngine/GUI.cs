@@ -90,7 +90,6 @@ namespace UnityEngine
         private static readonly List<(Vector2 offset, Rect clip)> _views = new List<(Vector2, Rect)>();
         private static object _owner;
         private static int _fieldCount;
-        private static string _buffer;
         internal static float LayoutY;
         /// <summary>The text field that has keyboard focus: its behaviour and its place among the fields.</summary>
         internal static (object owner, int index)? Focus;
@@ -154,7 +153,10 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>A click focuses the field; while focused it keeps its own text, as the engine's editor does.</summary>
+        /// <summary>
+        /// A click focuses the field. As in the engine, it shows the text it is given on each call,
+        /// and the focused one returns that text edited by the event.
+        /// </summary>
         public static string TextField(Rect r, string text, GUIStyle style)
         {
             var id = (_owner, _fieldCount++);
@@ -162,17 +164,14 @@ namespace UnityEngine
             if (Clicked(r))
             {
                 Focus = id;
-                _buffer = text;
                 e.Use();
             }
-            bool focused = Focus == id;
-            if (focused && e.type == EventType.KeyDown)
+            if (Focus == id && e.type == EventType.KeyDown)
             {
-                if (e.keyCode == KeyCode.Backspace && _buffer.Length > 0) _buffer = _buffer.Substring(0, _buffer.Length - 1);
-                else if (e.character >= ' ') _buffer += e.character;
+                if (e.keyCode == KeyCode.Backspace && text.Length > 0) text = text.Substring(0, text.Length - 1);
+                else if (e.character >= ' ') text += e.character;
                 e.Use();
             }
-            if (focused) text = _buffer;
             Record("textfield", r, text);
             return text;
         }

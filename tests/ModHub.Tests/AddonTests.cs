@@ -20,17 +20,19 @@ namespace ModHub.Tests
         }
 
         [Fact]
-        public void FloatFieldTakesACommaAndKeepsItsValueForBadTextAndStepperStopsAtItsBound()
+        public void FloatFieldKeepsATypedCommaAndItsValueForBadTextAndStepperStopsAtItsBound()
         {
             var addon = new GameObject("addon");
             var window = addon.AddComponent<FieldWindow>();
             Engine.Frame();
             Click("2");
             Key(KeyCode.Backspace);
-            Type("1,5");
-            Assert.Equal(1.5f, window.Value);
+            // The empty field snapped back to "2"; the comma typed after it stays for the next frame.
+            Type(",");
+            Type("5");
+            Assert.Equal(2.5f, window.Value);
             Type("x");
-            Assert.Equal(1.5f, window.Value);
+            Assert.Equal(2.5f, window.Value);
             for (int i = 0; i < 3; i++) Click("+");
             Assert.Equal(2f, window.Count);
             UnityEngine.Object.Destroy(addon);
