@@ -85,16 +85,16 @@ namespace ModHub
             SlotHoverStyle = Panel(RoundedRect(48, 10, 2, SlotHover, GoldDim), 12);
             SlotActiveStyle = Panel(RoundedRect(48, 10, 3, SlotActive, GoldBright), 12);
 
-            TitleStyle = Text_(40, Gold, TextAnchor.MiddleCenter, FontStyle.Bold);
-            HeaderStyle = Text_(20, Gold, TextAnchor.MiddleLeft, FontStyle.Bold);
-            LabelStyle = Text_(16, Text, TextAnchor.MiddleLeft, FontStyle.Normal);
+            TitleStyle = TextStyle(40, Gold, TextAnchor.MiddleCenter, FontStyle.Bold);
+            HeaderStyle = TextStyle(20, Gold, TextAnchor.MiddleLeft, FontStyle.Bold);
+            LabelStyle = TextStyle(16, Text, TextAnchor.MiddleLeft, FontStyle.Normal);
             LabelStyle.wordWrap = true;
-            LabelDimStyle = Text_(14, TextDim, TextAnchor.MiddleLeft, FontStyle.Normal);
+            LabelDimStyle = TextStyle(14, TextDim, TextAnchor.MiddleLeft, FontStyle.Normal);
             LabelDimStyle.wordWrap = true;
-            LabelCenterStyle = Text_(14, TextDim, TextAnchor.MiddleCenter, FontStyle.Normal);
+            LabelCenterStyle = TextStyle(14, TextDim, TextAnchor.MiddleCenter, FontStyle.Normal);
             LabelCenterStyle.wordWrap = true;
-            TileLabelStyle = Text_(15, Text, TextAnchor.MiddleCenter, FontStyle.Bold);
-            TileLabelHoverStyle = Text_(15, GoldBright, TextAnchor.MiddleCenter, FontStyle.Bold);
+            TileLabelStyle = TextStyle(15, Text, TextAnchor.MiddleCenter, FontStyle.Bold);
+            TileLabelHoverStyle = TextStyle(15, GoldBright, TextAnchor.MiddleCenter, FontStyle.Bold);
 
             ButtonStyle = new GUIStyle
             {
@@ -143,7 +143,7 @@ namespace ModHub
             return st;
         }
 
-        private static GUIStyle Text_(int size, Color color, TextAnchor anchor, FontStyle style)
+        private static GUIStyle TextStyle(int size, Color color, TextAnchor anchor, FontStyle style)
         {
             var st = new GUIStyle { font = Font, fontSize = size, alignment = anchor, fontStyle = style, richText = true };
             st.normal.textColor = color;
