@@ -1,7 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -167,7 +166,7 @@ namespace ModHub
     internal static class PlayerTakeInputPatch
     {
         private static System.Reflection.MethodBase TargetMethod()
-            => HarmonyLib.AccessTools.Method(typeof(Player), "TakeInput");
+            => AccessTools.Method(typeof(Player), "TakeInput");
 
         /// <summary>
         /// Skips the patch when the method is not found, instead of failing PatchAll.
@@ -185,7 +184,7 @@ namespace ModHub
     internal static class PlayerControllerTakeInputPatch
     {
         private static System.Reflection.MethodBase TargetMethod()
-            => HarmonyLib.AccessTools.Method(typeof(PlayerController), "TakeInput");
+            => AccessTools.Method(typeof(PlayerController), "TakeInput");
 
         private static bool Prepare() => TargetMethod() != null;
 
