@@ -1,6 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -234,7 +233,7 @@ namespace ModHub
             }
 
             var entries = ModHubAPI.AllAvailableEntries();
-            const float innerW = SettingsW - 112f;
+            const float innerW = SettingsW - PadX * 2f;
 
             // Row count for content height: 9 fixed rows, at least one tile row (the empty-list
             // message still takes a row), and 1 reset row.
@@ -376,7 +375,7 @@ namespace ModHub
 
     public static class ModHubAPI
     {
-        public const string GUID = "fentafen.modhub";
+        public const string GUID = ModHubPlugin.GUID;
         private static readonly List<HubEntry> _entries = new List<HubEntry>();
 
         /// <summary>
@@ -501,7 +500,7 @@ namespace ModHub
                     if (part.Trim().Length > 0) set.Add(part.Trim());
 
             if (hidden) set.Add(id); else set.Remove(id);
-            ModHubPlugin.HiddenTiles.Value = string.Join(",", new List<string>(set).ToArray());
+            ModHubPlugin.HiddenTiles.Value = string.Join(",", set);
         }
 
         internal static List<HubEntry> VisibleEntries() => Filter(skipHidden: true);
